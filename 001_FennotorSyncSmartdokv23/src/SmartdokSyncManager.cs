@@ -17,6 +17,33 @@ using System.Threading.Tasks;
 
 namespace Fennotor.Sync.Smartdok
 {
+    /// <summary>
+    /// The Smartdok sync that the host loads: it holds the Uni connection and the settings, and
+    /// hands the host its handlers, which send departments, employees, orders and machines up to
+    /// Smartdok and bring hours down.
+    /// </summary>
+    public class SmartdokSyncManager : ISyncManager
+    {
+        public SmartdokSyncManager(IUniClientConnection connection, SmartdokSyncConnectionInfo syncConnectionInfo)
+        {
+            Connection = connection;
+            SyncConnectionInfo = syncConnectionInfo;
+            SyncHandlers = new List<ISyncHandler>
+            {
+                new SmartdokDepartmentSyncHandler(this),
+                new SmartdokEmployeeSyncHandler(this),
+                new SmartdokOrderSyncHandler(this),
+                new SmartdokMachineSyncHandler(this),
+                new SmartdokHourSyncHandler(this)
+            };
+        }
+
+        public IUniClientConnection Connection { get; }
+        public SmartdokSyncConnectionInfo SyncConnectionInfo { get; }
+        public MSLog MSLog { get; } = new MSLog();
+        public IList<ISyncHandler> SyncHandlers { get; }
+    }
+
     internal class HoursObject
     {
         private int timelisteID;
