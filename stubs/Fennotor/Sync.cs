@@ -12,7 +12,6 @@ namespace Fennotor.Sync
 
     public interface ISyncHandler : IDisposable
     {
-        string Name { get; }
         string DisplayName { get; }
         int Type { get; }
         event EventHandler<string> Message;

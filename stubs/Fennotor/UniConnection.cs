@@ -76,8 +76,11 @@ namespace Fennotor.Interop.UniV3.UserConnections
         public IDictionary<string, object> GetDict(string sql, params object[] args)
         {
             var table = ExecuteDataTable(sql, args);
-            return table.Columns.Cast<DataColumn>().Where(c => table.Rows.Count > 0)
-                .ToDictionary(c => c.ColumnName, c => Value(table.Rows[0][c]));
+            var row = new Dictionary<string, object>();
+            if (table.Rows.Count > 0)
+                foreach (DataColumn column in table.Columns)
+                    row[column.ColumnName] = Value(table.Rows[0][column]);
+            return row;
         }
 
         public int Execute(string sql, params object[] args) => Command(sql, args).ExecuteNonQuery();
