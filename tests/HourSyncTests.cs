@@ -77,6 +77,19 @@ namespace Fennotor.Sync.Smartdok.Tests
         }
 
         [Fact]
+        public void ALineTheImportTableRefusesFailsTheRegistration_WhichIsNeitherWrittenNorMarkedExported()
+        {
+            using var h = WithRegistration();
+            h.Smartdok.WorkHours[1].EmployeeNo = "X1001";
+
+            var result = h.Run(Harness.Hours);
+
+            Assert.Equal(SyncHandlerStatus.ERROR, Assert.Single(result.RecordResults).Status);
+            Assert.Empty(Rows(h));
+            Assert.Empty(h.Smartdok.Exported);
+        }
+
+        [Fact]
         public void ADepartmentUnknownToSmartdokFailsTheRegistration()
         {
             using var h = WithRegistration();

@@ -285,6 +285,7 @@ namespace Fennotor.Sync.Smartdok {
                                     new MSLogEntry {
                                         Description = newSQL
                                     });
+                                throw new Exception($"SQL for import failed: {timelisteID}");
                             }
                         } catch (Exception e) {
                             var infoMsg =
@@ -294,6 +295,8 @@ namespace Fennotor.Sync.Smartdok {
                                 infoMsg, new MSLogEntry {
                                     Description = $"Get hours {timelisteID}: \n Impossible to check if hours are already in DB \n{e.Message}"
                                 });
+                            CheckIfTransactionIsActiveAndRollbackIfSo(timelisteID);
+                            throw;
                         }
                     });
 
