@@ -16,7 +16,7 @@ namespace Fennotor.Sync.Smartdok.Tests
         }
 
         /// <summary>An order of the project; marked is its SyncActive in t..SmartdokOrderActive, none when null.</summary>
-        private static void AddOrder(Harness h, int number, int project, int ended, int? marked, string lastEdit = "2026-01-01")
+        private static void AddOrder(Harness h, int number, int project, int? ended, int? marked, string lastEdit = "2026-01-01")
         {
             h.Db.Execute("INSERT INTO c..ORDRE (Ordrenr, Fritekst, Kommentarer, dim1, ms_avsluttet, LastEdit) VALUES (@1, 'Graving av tomt', @2, @3, @4, @5)",
                 number, "Order " + number, project, ended, lastEdit);
@@ -57,24 +57,25 @@ namespace Fennotor.Sync.Smartdok.Tests
         }
 
         [Fact]
-        public void AnEndedOrderIsDisabled_AndItsProjectWhenNoOtherOrderIsActive()
+        public void AnEndedOrderIsDisabled_AndItsProjectWhenNoOtherOrderIsActive_AndNoEndedFlagIsNotEnded()
         {
             using var h = WithProject(true);
             h.Smartdok.SubProjects.Add(new OrderModel { Id = 4, SubProjectNumber = "5001", ProjectId = 1, IsActive = true });
             h.Smartdok.SubProjects.Add(new OrderModel { Id = 5, SubProjectNumber = "5002", ProjectId = 1, IsActive = true });
             AddOrder(h, 5001, 100, 1, 0);
             AddOrder(h, 5002, 100, 0, 0);
+            AddOrder(h, 5003, 100, null, 0);
 
             h.Run(Harness.Orders);
-            Assert.Equal("False True True", string.Join(" ", h.Smartdok.SubProjects.Select(o => o.IsActive).Append(h.Smartdok.Projects[0].IsActive)));
+            Assert.Equal("False True True True", string.Join(" ", h.Smartdok.SubProjects.Select(o => o.IsActive).Append(h.Smartdok.Projects[0].IsActive)));
 
             h.Db.Execute("UPDATE c..ORDRE SET ms_avsluttet = 1");
             h.Run(Harness.Orders);
-            Assert.Equal("False False False", string.Join(" ", h.Smartdok.SubProjects.Select(o => o.IsActive).Append(h.Smartdok.Projects[0].IsActive)));
+            Assert.Equal("False False False False", string.Join(" ", h.Smartdok.SubProjects.Select(o => o.IsActive).Append(h.Smartdok.Projects[0].IsActive)));
         }
 
         [Fact]
-        public void AnOrderWhoseProjectIsNotOnSmartdokGivesAnError()
+        public void AnOrderWhoseProjectIsNotOnSmartdokOrCannotBeFetchedGivesAnError()
         {
             using var h = WithProject(true);
             AddOrder(h, 6001, 200, 0, 0);
@@ -84,6 +85,12 @@ namespace Fennotor.Sync.Smartdok.Tests
             Assert.Equal(SyncHandlerStatus.Error, record.Status);
             Assert.StartsWith("ERROR: Failed exporting Order 6001 Order 6001: Uni Project 200 not found on Smartdok", record.StatusDescription);
             Assert.Empty(h.Smartdok.SubProjects);
+
+            h.Settings.Password = "wrong";
+            record = Assert.Single(h.Run(Harness.Orders).RecordResults);
+
+            Assert.Equal(SyncHandlerStatus.Error, record.Status);
+            Assert.StartsWith("Error fetching project 200 from Smartdok: ", record.StatusDescription);
         }
     }
 }

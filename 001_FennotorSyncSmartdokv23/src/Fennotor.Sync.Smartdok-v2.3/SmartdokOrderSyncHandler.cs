@@ -144,7 +144,7 @@ WHERE (o.ms_avsluttet=0 OR o.ms_avsluttet IS NULL) AND smoa.syncactive=0 AND o.d
                                                     , OD.Kommentarer as name
                                                     , OD.dim1 as pnr
                                                     , OD.Fritekst as comment
-                                                    , OD.ms_avsluttet as ended
+                                                    , ISNULL(OD.ms_avsluttet, 0) as ended
                                                     FROM c..ORDRE OD
                                                     WHERE OD.Ordrenr = @1", IPK);
                     var projectNo = (int)orderRes["pnr"];
@@ -157,7 +157,10 @@ WHERE (o.ms_avsluttet=0 OR o.ms_avsluttet IS NULL) AND smoa.syncactive=0 AND o.d
                     var projRes = await sdc.Get<ResponseApiModel<ProjectModel>, object>($"/Projects?projectNumber={projectNo}&all=true", null);
                     if (!projRes.IsOk)
                     {
-                        OnMessage($"Error fetching project {projectNo} from Smartdok: {projRes.ErrorMessage}");
+                        string fetchError = $"Error fetching project {projectNo} from Smartdok: {projRes.ErrorMessage}";
+                        OnMessage(fetchError);
+                        curSrr.Status = SyncHandlerStatus.Error;
+                        curSrr.StatusDescription = fetchError;
                         continue;
                     }
                     var project = projRes.Data?.Items?.FirstOrDefault();
@@ -176,7 +179,10 @@ WHERE (o.ms_avsluttet=0 OR o.ms_avsluttet IS NULL) AND smoa.syncactive=0 AND o.d
                     var orderResp = await sdc.Get<ResponseApiModel<OrderModel>, object>($"/SubProjects?subProjectNumber={orderNo}&all=true", null);
                     if (!orderResp.IsOk)
                     {
-                        OnMessage($"Error fetching order {orderNo} from Smartdok: {orderResp.ErrorMessage}");
+                        string fetchError = $"Error fetching order {orderNo} from Smartdok: {orderResp.ErrorMessage}";
+                        OnMessage(fetchError);
+                        curSrr.Status = SyncHandlerStatus.Error;
+                        curSrr.StatusDescription = fetchError;
                         continue;
                     }
                     var order = orderResp.Data?.Items?.FirstOrDefault();
