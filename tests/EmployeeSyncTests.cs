@@ -21,13 +21,13 @@ namespace Fennotor.Sync.Smartdok.Tests
             using var h = new Harness();
             h.Smartdok.Departments.Add(new DepartmentModel { Id = 3, Number = "10", IsActive = true });
             AddEmployee(h, 1001, "Kari Nordmann", "10", "91234567");
-            AddEmployee(h, 1002, "Ola Hansen", "NULL", null);
+            AddEmployee(h, 1002, "Ola Hansen", "NULL", "92345678");
             h.Db.Execute("INSERT INTO c..c_Email (NameLink, mailadr, standard) VALUES (1001, 'kari@example.no', 1)");
 
             var result = h.Run(Harness.Employees);
 
             Assert.All(result.RecordResults, r => Assert.Equal(SyncHandlerStatus.OK, r.Status));
-            Assert.Equal(new[] { "1001 91234567 Kari Nordmann 3 kari@example.no False", "1002 1002000000 Ola Hansen 0  False" },
+            Assert.Equal(new[] { "1001 91234567 Kari Nordmann 3 kari@example.no False", "1002 92345678 Ola Hansen 0  False" },
                 h.Smartdok.Users.Select(u => $"{u.EmployeeNo} {u.UserName} {u.Name} {u.DepartmentId} {u.Email} {u.IsEnded}"));
         }
 
@@ -58,6 +58,7 @@ namespace Fennotor.Sync.Smartdok.Tests
             AddEmployee(h, 2002, "Bad Mail", "NULL", "92222222");
             h.Db.Execute("INSERT INTO c..c_Email (NameLink, mailadr, standard) VALUES (2002, @1, 1)", "bad\u0001@example.no");
             AddEmployee(h, 2003, "Taken Phone", "NULL", "93333333");
+            AddEmployee(h, 2004, "No Phone", "NULL", null);
 
             var results = h.Run(Harness.Employees).RecordResults;
 
@@ -66,6 +67,7 @@ namespace Fennotor.Sync.Smartdok.Tests
             Assert.Contains(h.Messages, m => m.StartsWith("ERROR: The E-mail address bad\u0001@example.no for employee 2002"));
             Assert.Equal(SyncHandlerStatus.Failed, results[2].Status);
             Assert.Equal("The user name 93333333 is already in use.", results[2].StatusDescription);
+            Assert.Contains("Employee 2004 No Phone does not have a phonenumber and will be skipped from creation. Please add a phonenumber if you wish to export the employee.", h.Messages);
             Assert.Equal("9999", Assert.Single(h.Smartdok.Users).EmployeeNo);
         }
     }

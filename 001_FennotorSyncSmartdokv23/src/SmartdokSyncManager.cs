@@ -441,12 +441,12 @@ WHERE TLE.EmployeeNumber=@1", id);
                     var fullname = data["Name"].ToString().Trim();
                     var userName = (data["PhoneNr"]?.ToString() ?? "") == "" || (data["PhoneNr"]?.ToString() ?? "") == "0" ? data["EmployeeNumber"]?.ToString() + "000000" : data["PhoneNr"]?.ToString();
 
-                    if (data["PhoneNr"] == null || string.IsNullOrWhiteSpace(data["PhoneNr"] as string))
+                    if (string.IsNullOrWhiteSpace(data["PhoneNr"]?.ToString()) || data["PhoneNr"].ToString() == "0")
                     {
                         OnMessage($"Employee {id} {fullname} does not have a phonenumber and will be skipped from creation. Please add a phonenumber if you wish to export the employee.");
                         continue;
                     }
-                    var phoneNr = data["PhoneNr"] as string;
+                    var phoneNr = data["PhoneNr"].ToString();
 
                     string mail = data["Mail"] as string;
                     if (mail.Any(char.IsControl))
