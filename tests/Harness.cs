@@ -44,12 +44,19 @@ namespace Fennotor.Sync.Smartdok.Tests
         public IUniClientConnection Db { get; } = ConnectionHelper.CreateUniClientConnectionFromUS(Us);
         public List<string> Messages { get; } = new List<string>();
 
+        /// <summary>Called with each message as the handler gives it, while the sync runs.</summary>
+        public Action<string> OnMessage { get; set; }
+
         /// <summary>Runs the handler of that type once; <paramref name="retry"/> are the failed records passed back.</summary>
         public SyncRegisterResult Run(int type, DateTime lastChange = default, params object[] retry)
         {
             var syncManager = new SmartdokSyncManager(ConnectionHelper.CreateUniClientConnectionFromUS(Us), Settings);
             var handler = syncManager.SyncHandlers.Single(h => h.Type == type);
-            handler.Message += (sender, message) => Messages.Add(message);
+            handler.Message += (sender, message) =>
+            {
+                Messages.Add(message);
+                OnMessage?.Invoke(message);
+            };
             return handler.Sync(new SyncRegisterArgs
             {
                 LastChange = lastChange,

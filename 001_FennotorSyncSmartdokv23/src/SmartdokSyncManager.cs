@@ -192,6 +192,7 @@ namespace Fennotor.Sync.Smartdok
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
             OnMessage("Department: Synchronization starting ...");
+            DateTime syncStarted = DateTime.Now;
             sm = this.SyncManager as SmartdokSyncManager;
             Shs = SyncHandlerStatus.OK;
             Sync_ids = null;
@@ -236,7 +237,7 @@ AND (CONVERT(DATETIME, DIM.LastEdit, 121) > CONVERT(DATETIME, @1, 121)";
             }
 
 
-            return new SyncRegisterResult { Status = Shs, StatusDescription = statusdescription, RecordResults = RecordResults, LastChange = DateTime.Now };
+            return new SyncRegisterResult { Status = Shs, StatusDescription = statusdescription, RecordResults = RecordResults, LastChange = syncStarted };
         }
         public async Task ProcessEachSync()
         {
@@ -363,6 +364,7 @@ and DIM.DimTall = @1;", id);
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
             OnMessage("Employee: do sync ...");
+            DateTime syncStarted = DateTime.Now;
             RecordResults = new List<SyncRecordResult>();
             Shs = SyncHandlerStatus.OK;
             SM = this.SyncManager as SmartdokSyncManager;
@@ -406,7 +408,7 @@ AND (CONVERT(DATETIME, em.LastEdit, 121) > CONVERT(DATETIME,@1,121)";
             }
 
 
-            return new SyncRegisterResult { Status = Shs, StatusDescription = Statusdescription, RecordResults = RecordResults, LastChange = DateTime.Now };
+            return new SyncRegisterResult { Status = Shs, StatusDescription = Statusdescription, RecordResults = RecordResults, LastChange = syncStarted };
         }
         public async Task ProcessEachSync(SmartdokSyncManager sm)
         {

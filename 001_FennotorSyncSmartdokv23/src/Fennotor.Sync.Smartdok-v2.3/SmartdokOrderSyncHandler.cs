@@ -41,6 +41,7 @@ namespace Fennotor.Sync.Smartdok
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
             OnMessage("Order: do sync...");
+            DateTime syncStarted = DateTime.Now;
             SM = SyncManager as SmartdokSyncManager;
             RecordResults = new List<SyncRecordResult>();
             Shs = SyncHandlerStatus.OK;
@@ -100,7 +101,7 @@ AND (CONVERT(DATETIME, o.LastEdit, 121) > CONVERT(DATETIME,'" +
                 Status = Shs,
                 StatusDescription = Statusdescription,
                 RecordResults = RecordResults,
-                LastChange = DateTime.Now
+                LastChange = syncStarted
             };
         }
 

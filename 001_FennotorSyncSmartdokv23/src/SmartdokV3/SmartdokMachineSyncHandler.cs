@@ -36,6 +36,7 @@ namespace Fennotor.Sync.Smartdok
         protected override SyncRegisterResult DoSync(SyncRegisterArgs args)
         {
             OnMessage("Machine: do sync ...");
+            DateTime syncStarted = DateTime.Now;
             SM = SyncManager as SmartdokSyncManager;
             Shs = SyncHandlerStatus.OK;
             Sync_ids = null;
@@ -83,7 +84,7 @@ AND (CONVERT(DATETIME, vr.LastEdit, 121) > CONVERT(DATETIME,@1,121)
                 Status = Shs,
                 StatusDescription = Statusdescription,
                 RecordResults = RecordResults,
-                LastChange = DateTime.Now
+                LastChange = syncStarted
             };
         }
         public async Task ProcessEachSync(SmartdokSyncManager sm)
