@@ -17,6 +17,7 @@ namespace SmartdokOrderTab
     {
         private IUniClientConnection Connection;
         int OrdreNr = -1;
+        bool LoadingCB;
 
         public SmartdokOrderForm(IUniClientConnection conn)
         {
@@ -26,7 +27,7 @@ namespace SmartdokOrderTab
 
         private void CheckBox_Checked(object sender, System.Windows.RoutedEventArgs e)
         {
-            if (OrdreNr != -1)
+            if (OrdreNr != -1 && !LoadingCB)
             {
                 string sql = "SELECT * from t..SmartdokOrderActive WHERE OrderRef=@1";
                 if (Connection.ExecuteDataTable(sql, OrdreNr).Rows.Count > 0)
@@ -44,7 +45,7 @@ namespace SmartdokOrderTab
 
         private void CheckBox_Unchecked(object sender, System.Windows.RoutedEventArgs e)
         {
-            if (OrdreNr != -1)
+            if (OrdreNr != -1 && !LoadingCB)
             {
                 string sql = "SELECT * from t..SmartdokOrderActive WHERE OrderRef=@1";
                 if (Connection.ExecuteDataTable(sql, OrdreNr).Rows.Count > 0)
@@ -92,6 +93,7 @@ namespace SmartdokOrderTab
         {
             System.Collections.Generic.IDictionary<string, object> res = Connection.GetDict("SELECT SyncActive from t..SmartdokOrderActive WHERE OrderRef=@1", new object[] { OrdreNr });
             CB.IsEnabled = true;
+            LoadingCB = true;
             try
             {
                 string act = (res["SyncActive"] ?? "").ToString();
@@ -101,6 +103,7 @@ namespace SmartdokOrderTab
             {
                 CB.IsChecked = false;
             }
+            LoadingCB = false;
         }
 
         private System.DateTime getSyncDT()
