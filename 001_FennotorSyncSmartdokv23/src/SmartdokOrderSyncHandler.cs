@@ -9,7 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using SD = Fennotor.Common.Utils.StringExtensions;
+using Fennotor.Common.Utils;
 
 namespace Fennotor.Sync.Smartdok
 {
@@ -46,9 +46,9 @@ namespace Fennotor.Sync.Smartdok
             RecordResults = new List<SyncRecordResult>();
             Shs = SyncHandlerStatus.OK;
             Sync_ids = null;
-            DateTime Bdv = args.LastChange.MakeSqlDateValid();
+            DateTime lastSyncDate = args.LastChange.MakeSqlDateValid();
 
-            BiggestDT = Bdv;
+            BiggestDT = lastSyncDate;
             StrSql = @"
 SELECT o.Ordrenr
 FROM c..ORDRE o
@@ -58,7 +58,7 @@ WHERE oa.OrderRef=o.Ordrenr
 AND ISNULL(d.DimTall, 0) <> 0
 AND oa.SyncActive=0
 AND (CONVERT(DATETIME, o.LastEdit, 121) > CONVERT(DATETIME,'" + 
-                        Bdv.DateTime2CustomStringFormat() + @"',121)
+                        lastSyncDate.DateTime2CustomStringFormat() + @"',121)
 "    ;
 
             if (args.IncludeIDs.Count > 0)
@@ -91,9 +91,9 @@ AND (CONVERT(DATETIME, o.LastEdit, 121) > CONVERT(DATETIME,'" +
             }
             if (Sync_ids.Count > 0)
             {
-                Task pe = ProcessEachSync(SM);
+                Task syncTask = ProcessEachSync(SM);
 
-                Task.WaitAll(pe);
+                Task.WaitAll(syncTask);
             }
 
             return new SyncRegisterResult
@@ -133,9 +133,9 @@ WHERE (o.ms_avsluttet=0 OR o.ms_avsluttet IS NULL) AND smoa.syncactive=0 AND o.d
         {
             var sdc = new SmartdokClient(sm.SyncConnectionInfo);
             OnMessage("Order Upload started");
-            foreach (int IPK in Sync_ids)
+            foreach (int id in Sync_ids)
             {
-                SyncRecordResult curSrr = new SyncRecordResult { PK = IPK };
+                SyncRecordResult curSrr = new SyncRecordResult { PK = id };
                 try
                 {
                     // get the order
@@ -147,7 +147,7 @@ WHERE (o.ms_avsluttet=0 OR o.ms_avsluttet IS NULL) AND smoa.syncactive=0 AND o.d
                                                     , OD.Fritekst as comment
                                                     , ISNULL(OD.ms_avsluttet, 0) as ended
                                                     FROM c..ORDRE OD
-                                                    WHERE OD.Ordrenr = @1", IPK);
+                                                    WHERE OD.Ordrenr = @1", id);
                     var projectNo = (int)orderRes["pnr"];
                     var orderNo = (int)orderRes["unr"];
                     var orderName = orderRes["name"].ToString();
@@ -167,12 +167,12 @@ WHERE (o.ms_avsluttet=0 OR o.ms_avsluttet IS NULL) AND smoa.syncactive=0 AND o.d
                     var project = projRes.Data?.Items?.FirstOrDefault();
                     if (project == null)
                     {
-                        string error2 = $"ERROR: Failed exporting Order {orderNo} {orderName}: Uni Project {projectNo} not found on Smartdok. Please make sure to export the Project first and retry the Order after.";
+                        string error = $"ERROR: Failed exporting Order {orderNo} {orderName}: Uni Project {projectNo} not found on Smartdok. Please make sure to export the Project first and retry the Order after.";
                         
-                        OnMessage(error2);
+                        OnMessage(error);
                         
                         curSrr.Status = SyncHandlerStatus.Error;
-                        curSrr.StatusDescription = error2;
+                        curSrr.StatusDescription = error;
                         continue;
 
                     }
@@ -274,8 +274,8 @@ WHERE (o.ms_avsluttet=0 OR o.ms_avsluttet IS NULL) AND smoa.syncactive=0 AND o.d
                         if (!projRes.IsOk)
                         {
                             var projResErr = projRes.DeserializeAsDataError();
-                            var error2 = projResErr != null ? $"ErrorCode: {projResErr.Code} - {projResErr.Error}: {projResErr.Message}" : projRes.ErrorMessage ?? "";
-                            OnMessage($"ERROR: A problem occured while attempting to disable Project {project.ProjectNumber} {project.ProjectName} while there was no active orders left. Please disable the order manually on SmartDok:\n{error2}");
+                            var error = projResErr != null ? $"ErrorCode: {projResErr.Code} - {projResErr.Error}: {projResErr.Message}" : projRes.ErrorMessage ?? "";
+                            OnMessage($"ERROR: A problem occured while attempting to disable Project {project.ProjectNumber} {project.ProjectName} while there was no active orders left. Please disable the order manually on SmartDok:\n{error}");
                         }
 
                         OnMessage($"INFO: As all other orders under project {project.ProjectNumber} {project.ProjectName} has been disabled, the project has also been disabled on Smartdok");
@@ -289,13 +289,13 @@ WHERE (o.ms_avsluttet=0 OR o.ms_avsluttet IS NULL) AND smoa.syncactive=0 AND o.d
                     curSrr.Status = SyncHandlerStatus.OK;
                     curSrr.StatusDescription = "";
                 }
-                catch (Exception Pe2)
+                catch (Exception e)
                 {
-                    string strPe2 = $"Processing Order: {IPK} fatal error!  Make sure your username/password are correct in the settings.\n{Pe2}";
-                    OnMessage(strPe2);
-                    SM.MSLog.Write(MSLogType.Information, ModuleNumbers.SmartDokSync, (int)MSLogTopics.Active, strPe2, new MSLogEntry { Description = "Project" });
+                    string error = $"Processing Order: {id} fatal error!  Make sure your username/password are correct in the settings.\n{e}";
+                    OnMessage(error);
+                    SM.MSLog.Write(MSLogType.Information, ModuleNumbers.SmartDokSync, (int)MSLogTopics.Active, error, new MSLogEntry { Description = "Project" });
                     curSrr.Status = SyncHandlerStatus.Error;
-                    curSrr.StatusDescription = SD.Left(strPe2, 255);
+                    curSrr.StatusDescription = StringExtensions.Left(error, 255);
                 }
                 finally
                 {
