@@ -425,7 +425,7 @@ namespace Fennotor.Sync.Smartdok {
 
         private void RecalcInvoiceableHours(int grouptimeart, int timelisteID) {
             var toInvoice = _syncManager.Connection.GetSQLDefault<Int16>(
-                "SELECT ISNULL(ToInvoice, 0) AS ToInvoice FROM t..Activities WHERE ActivityID = @1;", (short)0, grouptimeart);
+                "SELECT ISNULL(ToInvoice, 0) AS ToInvoice FROM t..Activities WHERE ActivityID = @1;", 0, grouptimeart);
             //i ColumnDb brukes ikke BIT
             if (toInvoice.ToString() != "0") {
 

@@ -109,7 +109,6 @@ namespace Fennotor.Sync.Smartdok
         public string InsertIntoDB(SmartdokSyncManager sm)
         {
             string sql = "";
-            SmartdokSyncConnectionInfo connInfo = new SmartdokSyncConnectionInfo();
             string Departdim = GetDimension()[sm.SyncConnectionInfo.DepartmentDim];
             string Workdescdim = GetDimension()[sm.SyncConnectionInfo.WorkdescDim];
             int MachineWorkID = sm.SyncConnectionInfo.MachineWorkId;
