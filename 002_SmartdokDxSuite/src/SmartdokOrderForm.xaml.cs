@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Timers;
 
 using Fennotor.Interop.UniV3.UserConnections;
 
@@ -77,9 +76,6 @@ namespace SmartdokOrderTab
         }
         private void CheckBox_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
-            System.Timers.Timer aTimer = new System.Timers.Timer(10);
-            aTimer.Start();
-            aTimer.Stop();
             if (OrdreNr != -1)
                 LoadCB();
             else
@@ -91,7 +87,7 @@ namespace SmartdokOrderTab
 
         private void LoadCB()
         {
-            System.Collections.Generic.IDictionary<string, object> res = Connection.GetDict("SELECT SyncActive from t..SmartdokOrderActive WHERE OrderRef=@1", new object[] { OrdreNr });
+            System.Collections.Generic.IDictionary<string, object> res = Connection.GetDict("SELECT SyncActive from t..SmartdokOrderActive WHERE OrderRef=@1", OrdreNr);
             CB.IsEnabled = true;
             LoadingCB = true;
             try
